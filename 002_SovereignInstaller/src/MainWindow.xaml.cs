@@ -37,6 +37,11 @@ public partial class MainWindow : Window
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
     }
 
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink
+    {
+    }
+
     private string _targetDir;
     private int _step = 1;
 
@@ -74,6 +79,9 @@ public partial class MainWindow : Window
 
     private async void BtnInstall_Click(object sender, RoutedEventArgs e)
     {
+        var keyPrompt = new KeyPromptWindow { Owner = this };
+        if (keyPrompt.ShowDialog() != true) return;
+
         GoToStep(3);
         await InstallAsync();
     }
