@@ -73,10 +73,12 @@ namespace DalneTor.Tests
         {
             var text = CreateFile("notes.txt");
             var generated = CreateFile(Path.Combine("obj", "Generated.cs"));
+            var combined = CreateFile("Combined.cs");
             var code = CreateFile("Widget.cs");
 
-            // Events come in order, so the earlier two have been handled once this one is seen.
+            // Events come in order, so the earlier ones have been handled once this one is seen.
             Assert.True(await WaitForAsync(SignalType.FileChanged, code));
+            Assert.True(Saw(SignalType.FileChanged, combined));
             Assert.False(Saw(SignalType.FileChanged, text));
             Assert.False(Saw(SignalType.FileChanged, generated));
         }

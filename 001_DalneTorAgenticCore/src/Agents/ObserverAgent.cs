@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace DalneTor.AgenticCore.Agents
@@ -46,9 +47,9 @@ namespace DalneTor.AgenticCore.Agents
 
         private async Task HandleFileEvent(FileSystemEventArgs e, string changeType)
         {
-            // Plain substring match, so any path containing "bin" or "obj" anywhere, such as a
-            // folder named "robj", is skipped too.
-            if (e.FullPath.Contains(".git") || e.FullPath.Contains("bin") || e.FullPath.Contains("obj")) return;
+            // "bin" and "obj" are matched as whole folder names of the path under the watched folder.
+            var folders = (e.Name ?? "").Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (e.FullPath.Contains(".git") || folders.Contains("bin") || folders.Contains("obj")) return;
 
             // Payload is the full path; SecurityAgent and TestAgent depend on it being a string.
             await _bus.EmitAsync(new AgentSignal
