@@ -201,11 +201,9 @@ public partial class MainWindow : Window
                                 entry.ExtractToFile(destPath, true);
                                 currentEntry++;
                                 
-                                var currentCount = currentEntry;
-                                var currentTotal = totalEntries;
                                 this.Dispatcher.Invoke(() =>
                                 {
-                                    InstallProgress.Value = ((double)currentCount / currentTotal) * 100;
+                                    InstallProgress.Value = (double)currentEntry / totalEntries * 100;
                                     StatusText.Text = $"Installing: {entry.Name}";
                                 });
                             }
